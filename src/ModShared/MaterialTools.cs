@@ -8,8 +8,8 @@ namespace ModShared
     {
         // Template is the game's shared material for sword-family meshes.
         public static Material Make(Material template, string name,
-            Color baseColor, float metallic, float smoothness, Texture baseTex,
-            Color emission, Texture emissionTex = null, Color? fresnel = null)
+            Color baseColor, float metallic, float smoothness, Texture baseTex = null,
+            Color emission = default, Texture emissionTex = null, Color? fresnel = null)
         {
             // A copy, so the template shared by the game's own items stays unchanged.
             var m = new Material(template);
