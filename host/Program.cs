@@ -40,10 +40,18 @@ public static class Host
         Wait(Frame);
     }
 
-    public static void Wait(float seconds)
+    // With showHud, each change of the ability indicator is printed as it happens.
+    public static void Wait(float seconds, bool showHud = false)
     {
-        for (int i = 0, n = Math.Max(1, (int)Math.Round(seconds / Frame)); i < n; i++) EngineLoop.Frame(Frame);
+        string shown = Hud();
+        for (int i = 0, n = Math.Max(1, (int)Math.Round(seconds / Frame)); i < n; i++)
+        {
+            EngineLoop.Frame(Frame);
+            if (showHud && Hud() != shown && (shown = Hud()) != null) Console.WriteLine("HUD: " + shown);
+        }
     }
+
+    private static string Hud() => GUI.Drawn.Select(d => d.text).LastOrDefault(t => t != null);
 
     private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
     private static Vector3 At(string[] a, int i) => new Vector3(F(a[i]), F(a[i + 1]), F(a[i + 2]));
@@ -81,15 +89,16 @@ public static class Host
                 case "hold":
                     var key = Keyboard.current[(Key)Enum.Parse(typeof(Key), a[1], true)];
                     key.isPressed = true;
-                    Wait(F(a[2]));
+                    Wait(F(a[2]), true);
                     key.isPressed = false;
-                    Wait(Frame);
+                    Wait(Frame, true);
                     break;
                 case "wait": Wait(F(a[1])); break;
                 case "enemy": Game.AddEnemy($"Enemy {++_enemies}", At(a, 1)); Wait(Frame); break;
                 case "player": Game.AddPlayer(a[1], At(a, 2)); Wait(Frame); break;
                 case "grab":
-                    var grabbed = PlayerAvatar.instance.physGrabber.Grab(Numbered(a[1]).GetComponent<PhysGrabObject>());
+                    var grabbed = PlayerAvatar.instance.physGrabber.Grab(Numbered(a[1]).GetComponent<PhysGrabObject>()
+                        ?? throw new ArgumentException("that is not an item"));
                     Console.WriteLine(grabbed ? "Grabbed." : "It slips away.");
                     Wait(0.5f);
                     break;
@@ -120,7 +129,7 @@ public static class Host
                     break;
                 case "as": Game.PlayAs(Named(a[1])); Wait(Frame); break;
                 case "screen":
-                    foreach (var text in GUI.Drawn.Where(d => d.text != null).Select(d => d.text).Distinct()) Console.WriteLine("HUD: " + text);
+                    if (Hud() != null) Console.WriteLine("HUD: " + Hud());
                     foreach (var message in SemiFunc.Messages.Skip(Math.Max(0, SemiFunc.Messages.Count - 5))) Console.WriteLine("Message: " + message);
                     break;
                 case "money": Console.WriteLine($"Money: ${SemiFunc.StatGetRunCurrency()}K"); break;
@@ -129,9 +138,12 @@ public static class Host
                     Console.WriteLine($"Health {local.playerHealth.Current}/{local.playerHealth.Max}, grab strength {local.physGrabber.Strength:0.##}");
                     break;
                 case "config":
-                    var entry = _plugin.Config[new ConfigDefinition(a[1], a[2])];
-                    entry.SetSerializedValue(rest(3));
-                    Console.WriteLine($"{a[1]}.{a[2]} = {entry.GetSerializedValue()}");
+                    // A section's name may hold spaces: the first split that names a setting is taken.
+                    var def = Enumerable.Range(2, Math.Max(0, a.Length - 3)).Select(i => new ConfigDefinition(string.Join(" ", a[1..i]), a[i]))
+                        .FirstOrDefault(_plugin.Config.ContainsKey) ?? throw new ArgumentException("no such setting");
+                    var entry = _plugin.Config[def];
+                    entry.SetSerializedValue(rest(Array.IndexOf(a, def.Key, 2) + 1));
+                    Console.WriteLine($"{def.Section}.{def.Key} = {entry.GetSerializedValue()}");
                     Wait(2.1f);
                     break;
                 case "room":
@@ -174,7 +186,11 @@ public static class Host
             lines.Add($"{Seen.Count}. {what} at {go.transform.position:F1}{string.Concat(sounds)}");
         }
 
-        foreach (var orb in UnityEngine.Object.FindObjectsOfType<StarOrb>()) Add(orb.gameObject, $"star orb {orb.number}");
+        foreach (var orb in UnityEngine.Object.FindObjectsOfType<StarOrb>())
+        {
+            var look = orb.transform.Find("Orb Visual")?.GetComponent<MeshRenderer>()?.sharedMaterial;
+            Add(orb.gameObject, $"star orb {orb.number}" + (look == null ? "" : $" ({look.GetTexture("_BaseTexture")?.name}, glow {look.GetColor("_EmissionColor")})"));
+        }
         foreach (var altar in UnityEngine.Object.FindObjectsOfType<Altar>()) Add(altar.gameObject, "altar");
         foreach (var dragon in UnityEngine.Object.FindObjectsOfType<Dragon>()) Add(dragon.gameObject, dragon.name);
         foreach (var enemy in EnemyDirector.instance != null ? EnemyDirector.instance.enemiesSpawned : new List<EnemyParent>())

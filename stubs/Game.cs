@@ -221,8 +221,7 @@ public class ItemEquippable : MonoBehaviour
         if (player == null || free == null || IsEquipped) return;
         if (player.physGrabber.Held == GetComponent<PhysGrabObject>()) player.physGrabber.Release();
         currentState = ItemState.Equipped;
-        transform.SetParent(player.transform, false);
-        transform.localPosition = Vector3.zero;
+        transform.position = player.transform.position;
         transform.localScale = Vector3.one * 0.01f;
         free.CurrentItem = this;
         free.UpdateUI();

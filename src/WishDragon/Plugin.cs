@@ -171,6 +171,9 @@ namespace WishDragon
             // RecolorOrbs rewrites the existing materials in place, so orbs that are already
             // spawned pick up the new colours.
             ModShared.ConfigSync.Changed += RecolorOrbs;
+            OrbColor.SettingChanged += (sender, args) => RecolorOrbs();
+            StarColor.SettingChanged += (sender, args) => RecolorOrbs();
+            StarGlow.SettingChanged += (sender, args) => RecolorOrbs();
 
             // A failure here is only logged, so the Harmony patches and the ability controller
             // below are still installed.
