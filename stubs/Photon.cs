@@ -125,7 +125,6 @@ namespace Photon.Pun
             }
         }
         public int OwnerActorNr => Owner != 0 ? Owner : PhotonNetwork.LocalPlayer.ActorNumber;
-        public bool IsMine => Owner == 0;
 
         public static PhotonView Find(int viewID) => Views.TryGetValue(viewID, out var v) && v ? v : null;
 

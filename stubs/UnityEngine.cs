@@ -68,10 +68,7 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
-    public class ScriptableObject : Object
-    {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
-    }
+    public class ScriptableObject : Object { }
 
     public sealed class GameObject : Object
     {
@@ -82,7 +79,6 @@ namespace UnityEngine
         public string tag = "Untagged";
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -155,7 +151,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag => gameObject.tag;
 
         internal virtual void ActiveChanged(bool nowActive) { if (nowActive) awoken = true; }
         internal virtual void Removed() { }
@@ -234,11 +229,8 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, _parent)) return;
@@ -277,7 +269,6 @@ namespace UnityEngine
         public Vector3 lossyScale => _parent == null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public Vector3 TransformPoint(Vector3 p)
@@ -290,7 +281,6 @@ namespace UnityEngine
             if (_parent != null) p = _parent.InverseTransformPoint(p);
             return Vector3.Divide(Quaternion.Inverse(_lr) * (p - _lp), _ls);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         public Transform Find(string path)
         {
@@ -314,7 +304,6 @@ namespace UnityEngine
         {
             Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
             Time.time += deltaTime;
-            Time.frameCount++;
             var behaviours = Live().ToList();
             foreach (var mb in behaviours)
                 if (!mb.started && Runs(mb)) { mb.started = true; mb.Send("Start"); }
@@ -451,7 +440,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float time { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public struct Vector2
@@ -471,14 +459,12 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) : this(x, y, 0f) { }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 back => new Vector3(0f, 0f, -1f);
 
@@ -502,7 +488,6 @@ namespace UnityEngine
         public static Vector3 Cross(Vector3 a, Vector3 b) =>
             new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         internal static Vector3 Divide(Vector3 a, Vector3 b) =>
             new Vector3(b.x == 0f ? 0f : a.x / b.x, b.y == 0f ? 0f : a.y / b.y, b.z == 0f ? 0f : a.z / b.z);
@@ -546,7 +531,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
             var f = forward.normalized;
@@ -601,7 +585,6 @@ namespace UnityEngine
         public const float Deg2Rad = PI / 180f;
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Abs(float f) => Math.Abs(f);
@@ -697,7 +680,6 @@ namespace UnityEngine
         public void SetFloat(string property, float f) => _props[property] = f;
         public Texture GetTexture(string property) => _props.TryGetValue(property, out var v) ? v as Texture : null;
         public Color GetColor(string property) => _props.TryGetValue(property, out var v) && v is Color c ? c : default;
-        public float GetFloat(string property) => _props.TryGetValue(property, out var v) && v is float f ? f : 0f;
         public void CopyPropertiesFromMaterial(Material m)
         {
             foreach (var kv in m._props) _props[kv.Key] = kv.Value;
@@ -744,9 +726,8 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect };
+            new Sprite { texture = texture };
     }
 
     public enum LightType { Spot, Directional, Point }
