@@ -47,7 +47,9 @@ public static class Host
         for (int i = 0, n = Math.Max(1, (int)Math.Round(seconds / Frame)); i < n; i++)
         {
             EngineLoop.Frame(Frame);
-            if (showHud && Hud() != shown && (shown = Hud()) != null) Console.WriteLine("HUD: " + shown);
+            var hud = Hud();
+            if (showHud && hud != null && hud != shown) Console.WriteLine("HUD: " + hud);
+            shown = hud;
         }
     }
 
