@@ -218,7 +218,7 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
-        public void Reload()
+        private void Reload()
         {
             string section = "";
             foreach (var raw in File.ReadAllLines(ConfigFilePath))

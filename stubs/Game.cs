@@ -22,7 +22,6 @@ public static class SemiFunc
     public static readonly List<string> Messages = new List<string>();
 
     public static bool IsMultiplayer() => PhotonNetwork.InRoom;
-    public static bool IsMasterClient() => PhotonNetwork.IsMasterClient;
     public static bool IsMasterClientOrSingleplayer() => !IsMultiplayer() || PhotonNetwork.IsMasterClient;
     public static bool RunIsLevel() => SceneManager.activeScene == "Level";
     public static bool IsSpectating() => PlayerAvatar.instance != null && PlayerAvatar.instance.IsDead;
