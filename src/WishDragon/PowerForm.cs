@@ -51,6 +51,9 @@ namespace WishDragon
             }
             if (Active.TryGetValue(viewId, out PowerForm old) && old != null)
             {
+                // Destroy waits for the end of the frame, so the old crown gives the health back now,
+                // before the new one saves the maximum.
+                old.RestoreHealth();
                 Destroy(old.gameObject);
             }
 

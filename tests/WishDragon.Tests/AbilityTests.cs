@@ -71,6 +71,14 @@ namespace WishDragon.Tests
             Assert.Contains("Power form off: health 51/100.", Session.Wait(1f));
             Session.Wait(0.5f);
             Assert.Equal(1f, Session.Me.physGrabber.Strength);
+
+            // Used again while on, the new crown multiplies the old maximum, not the boosted one.
+            Abilities.Get(AbilityId.PowerForm).Cooldown.Value = 0f;
+            Abilities.Get(AbilityId.PowerForm).CooldownLeft = 0f;
+            Session.Grant(AbilityId.PowerForm);
+            Assert.Contains("Power form on: health 2550/5000.", Session.Run("hold z 2.5", "hold z 2.5"));
+            Session.Wait(3.5f);
+            Assert.Equal(100, Session.Me.playerHealth.Max);
         }
 
         [Fact]
