@@ -338,12 +338,7 @@ namespace UnityEngine
             else if (obj is Component c)
             {
                 if (c is Transform) return;
-                bool active = c.gameObject.activeInHierarchy;
-                if (c is MonoBehaviour mb && mb.awoken)
-                {
-                    if (active && mb.enabled) mb.Send("OnDisable");
-                    mb.Send("OnDestroy");
-                }
+                c.Removed();
                 c.gameObject.components.Remove(c);
                 c.destroyed = true;
             }
