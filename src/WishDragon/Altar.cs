@@ -17,8 +17,8 @@ namespace WishDragon
         const float SocketRing = 0.27f;    // where the orbs sit in the layout
         const float SocketRadius = 0.075f;
 
-        readonly GameObject[] _orbs = new GameObject[7];
-        readonly MeshRenderer[] _rings = new MeshRenderer[7];
+        readonly GameObject[] _orbs = new GameObject[Plugin.OrbCount];
+        readonly MeshRenderer[] _rings = new MeshRenderer[Plugin.OrbCount];
         Material _ringOff, _ringOn;
         Light _light;
         /// <summary>
@@ -190,7 +190,7 @@ namespace WishDragon
             MeshTools.AddPart(transform, "Trim", grip.ToMesh("Altar Trim"), trim).transform.localRotation =
                 Quaternion.Euler(0f, 0f, 30f);   // point up, like the plate
 
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < Plugin.OrbCount; i++)
             {
                 Vector2 at = SocketPosition(i);
 
@@ -246,7 +246,7 @@ namespace WishDragon
                 float range = Plugin.InsertDistance.Value;
                 foreach (var orb in StarOrb.All.ToArray())   // copy, inserting destroys one
                 {
-                    if (orb == null || orb.number < 1 || orb.number > 7) continue;
+                    if (orb == null || orb.number < 1 || orb.number > Plugin.OrbCount) continue;
                     // Orb numbers 1..7 map to bits 0..6, so orb 3 sets bit value 4 and all seven
                     // give 127.
                     int bit = 1 << (orb.number - 1);
@@ -321,7 +321,7 @@ namespace WishDragon
             int newBits = _shownMask < 0 ? 0 : mask & ~_shownMask;
             _shownMask = mask;
 
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < Plugin.OrbCount; i++)
             {
                 bool inserted = (mask & (1 << i)) != 0;
                 _orbs[i].SetActive(inserted);
@@ -329,13 +329,13 @@ namespace WishDragon
             }
             int count = State.Count(mask);
             // For example, 3 orbs give 1.05, and all seven give 7 × 0.35 + 1.5 = 3.95.
-            _light.intensity = count * 0.35f + (mask == 127 ? 1.5f : 0f);
+            _light.intensity = count * 0.35f + (mask == Plugin.FullMask ? 1.5f : 0f);
 
             if (!announce || newBits == 0) return;
             var star = Plugin.StarColor.Value;
             try
             {
-                if (mask == 127)
+                if (mask == Plugin.FullMask)
                     SemiFunc.UIFocusText($"All seven are in the altar! Type \"{Plugin.SummonPhrase.Value}\" in chat",
                         star, Color.white, 8f);
                 else

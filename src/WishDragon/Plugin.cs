@@ -68,8 +68,8 @@ namespace WishDragon
         /// Both arrays are indexed by orb number minus one, so their length must stay equal to
         /// OrbCount.
         /// </summary>
-        internal static readonly Item[] OrbItems = new Item[7];
-        internal static readonly Material[] OrbMaterials = new Material[7];
+        internal static readonly Item[] OrbItems = new Item[OrbCount];
+        internal static readonly Material[] OrbMaterials = new Material[OrbCount];
 
         internal static Material Template;
         internal static Mesh UnitSphere;
