@@ -2,7 +2,7 @@ namespace WishDragon
 {
     /// <summary>
     /// The abilities a wish can give, in wish order. The numbers are what State stores per player, so
-    /// EraseOrb.Immune's 2 is the erase orb and the order must not change.
+    /// the order must not change.
     /// </summary>
     internal enum AbilityId
     {

@@ -301,7 +301,7 @@ namespace WishDragon
         {
             try
             {
-                return State.AbilityOf(SemiFunc.PlayerGetSteamID(player)) == 2;
+                return State.AbilityOf(SemiFunc.PlayerGetSteamID(player)) == (int)AbilityId.EraseOrb;
             }
             catch
             {
