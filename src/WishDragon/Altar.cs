@@ -388,9 +388,9 @@ namespace WishDragon
             GameObject keptPhysCollider = null;
             // Inactive children are included, so a hidden collider helper is still found and
             // reshaped.
-            foreach (var pgo in bar.GetComponentsInChildren<PhysGrabObjectCollider>(true))
+            foreach (var collider in bar.GetComponentsInChildren<PhysGrabObjectCollider>(true))
             {
-                var go = pgo.gameObject;
+                var go = collider.gameObject;
                 if (go == bar) continue;   // keep the root's own collider
                 // DestroyImmediate is used because Destroy is deferred, and the extra parts would
                 // still be on the prefab when it is registered below.
@@ -400,7 +400,7 @@ namespace WishDragon
                 // Other PhysGrabObject…Collider helpers are removed because a box helper is added
                 // in their place.
                 foreach (var mb in go.GetComponents<MonoBehaviour>())
-                    if (mb != null && mb != pgo && mb.GetType().Name.StartsWith("PhysGrabObject") &&
+                    if (mb != null && mb != collider && mb.GetType().Name.StartsWith("PhysGrabObject") &&
                         mb.GetType().Name.EndsWith("Collider")) UnityEngine.Object.DestroyImmediate(mb);
                 foreach (var c in go.GetComponents<Collider>())
                 {

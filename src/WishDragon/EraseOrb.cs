@@ -102,10 +102,10 @@ namespace WishDragon
             Material core = MaterialTools.Make(Plugin.Template, "Erase Orb", new Color(0.02f, 0f, 0.04f, 1f),
                 0f, 0.9f, null, color * 0.6f, null, color * 3f);
             // Start finds the core by this name, so both must change together.
-            GameObject shard = MeshTools.AddPart(proto.transform, "Erase Core", Plugin.UnitSphere, core);
-            shard.transform.localPosition = coreCenter;
-            shard.transform.localScale = Vector3.one * size;
-            Abilities.AddLight(shard.transform, color, 5f, 2.5f);
+            GameObject coreSphere = MeshTools.AddPart(proto.transform, "Erase Core", Plugin.UnitSphere, core);
+            coreSphere.transform.localPosition = coreCenter;
+            coreSphere.transform.localScale = Vector3.one * size;
+            Abilities.AddLight(coreSphere.transform, color, 5f, 2.5f);
 
             // Only when the vanilla item lacks one. Obstruction layers and the equip cube are
             // borrowed from the sword; if it cannot be loaded the component keeps its defaults.
@@ -335,7 +335,7 @@ namespace WishDragon
                 _light.intensity = 2.5f + Mathf.Sin(_age * 9f) * 0.5f;
             }
 
-            PlayerAvatar me = Owner();
+            PlayerAvatar owner = Owner();
 
             // The orb can never be kept by anyone else: it slips out of their
             // hands.
@@ -408,17 +408,17 @@ namespace WishDragon
             }
 
             // Players erase only when enabled; immune players are skipped.
-            if (!Plugin.EraseHitsPlayers.Value || me == null)
+            if (!Plugin.EraseHitsPlayers.Value || owner == null)
             {
                 return;
             }
-            foreach (PlayerAvatar other in Abilities.OtherPlayers(me))
+            foreach (PlayerAvatar other in Abilities.OtherPlayers(owner))
             {
                 if (Immune(other))
                 {
                     continue;
                 }
-                Vector3 centreOfUs = Abilities.Center(other);
+                Vector3 centre = Abilities.Center(other);
                 Transform t = other.playerTransform != null ? other.playerTransform : other.transform;
                 if (DistanceToBody(pos, t.position + Vector3.up * 0.1f, t.position + Vector3.up * 1.7f) > reach + 0.45f
                     || !Mark(other.GetInstanceID()))
@@ -427,7 +427,7 @@ namespace WishDragon
                 }
                 Abilities.KillPlayer(other);
                 Plugin.Log.LogInfo("Erase orb erased a player.");
-                Flash(centreOfUs);
+                Flash(centre);
                 Vanish();
                 return;
             }
