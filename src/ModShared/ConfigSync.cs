@@ -5,7 +5,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using ExitGames.Client.Photon;
 using Photon.Pun;
-using Photon.Realtime;
 using UnityEngine;
 
 namespace ModShared
@@ -139,8 +138,7 @@ namespace ModShared
             int changed = 0;
             // The host's values are not saved to your own file.
             _cfg.SaveOnConfigSet = false;
-            string[] lines = data.Split('\n');
-            foreach (string line in lines)
+            foreach (string line in data.Split('\n'))
             {
                 string[] parts = line.Split('\t');
                 // Also skips the empty piece after the final '\n'.

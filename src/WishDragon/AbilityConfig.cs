@@ -1,7 +1,5 @@
 using BepInEx.Configuration;
-using REPOLib.Modules;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace WishDragon
 {

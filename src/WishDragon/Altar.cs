@@ -48,7 +48,7 @@ namespace WishDragon
             }
 
             var truck = TruckSafetySpawnPoint.instance.transform.position;
-            int mask = (int)SemiFunc.LayerMaskGetVisionObstruct();
+            int mask = SemiFunc.LayerMaskGetVisionObstruct();
 
             // The configured height above the truck floor.
             float floorY = truck.y;
